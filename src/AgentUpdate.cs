@@ -35,7 +35,7 @@ namespace LanleNia {
             var hash=Wire.Str(manifest,"sha256"); var version=Wire.Str(manifest,"version");
             // Sequence must exceed the floor, publication may be at most 300 seconds ahead of now,
             // and the validity window must be positive and no longer than 45 days.
-            if(Number(manifest,"schema",1,1)!=1||Wire.Str(manifest,"product")!="lanlenia"||Wire.Str(manifest,"channel")!="production"||Wire.Str(manifest,"origin")!=origin||origin!="https://agent-server.example"||sequence<=floor||published>current+300||expires<=current||expires<=published||expires-published>45L*24*60*60||!Regex.IsMatch(hash,"\\A[a-f0-9]{64}\\z")||!Regex.IsMatch(version,"\\A[0-9]{1,4}(\\.[0-9]{1,4}){2,3}\\z"))throw new InvalidDataException("Release is expired, replayed or for a different installation");
+            if(Number(manifest,"schema",1,1)!=1||Wire.Str(manifest,"product")!="lanlenia"||Wire.Str(manifest,"channel")!="production"||Wire.Str(manifest,"origin")!=origin||origin!="https://manager.example"||sequence<=floor||published>current+300||expires<=current||expires<=published||expires-published>45L*24*60*60||!Regex.IsMatch(hash,"\\A[a-f0-9]{64}\\z")||!Regex.IsMatch(version,"\\A[0-9]{1,4}(\\.[0-9]{1,4}){2,3}\\z"))throw new InvalidDataException("Release is expired, replayed or for a different installation");
             return new ReleaseManifest{Sequence=sequence,Size=Number(manifest,"size",1,MaxPackage),Hash=hash,Version=version};
         }
         static string throwMissingKey(){throw new CryptographicException("No release key is pinned");}

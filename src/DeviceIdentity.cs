@@ -26,7 +26,7 @@ namespace LanleNia {
     internal static async Task<Dictionary<string, object>> Enroll(string server, string invitation, bool attended) {
       // Enrollment is refused for any server other than the one this build targets, before any key
       // is generated.
-      if (server != "https://helpdesk.example") throw new System.IO.InvalidDataException("Use the helper built for this support server");
+      if (server != "https://manager.example") throw new System.IO.InvalidDataException("Use the helper built for this support server");
       if (attended) invitation = Wire.SupportKey(invitation);
       var timing = System.Diagnostics.Stopwatch.StartNew();
       using (var key = new RSACryptoServiceProvider(2048)) {

@@ -23,7 +23,7 @@ namespace LanleNia {
       string server = Wire.Str(lab, "server");
       // Enrollment and connection touch a live server, so any configuration pointing elsewhere
       // stops before enrolling.
-      Require(server == "https://lanlenia.test:8443", "transport test limited to lab");
+      Require(server == "https://manager.example", "transport test limited to lab");
       var identity = await DeviceIdentity.Enroll(server, Wire.Str(lab, "invitation"), Wire.Bool(lab, "attended"));
       // The new device id is written beside the configuration file so the enrolled device can be
       // found after the run.

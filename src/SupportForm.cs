@@ -30,7 +30,7 @@ namespace LanleNia {
       SuspendLayout();
       // The validated address must match exactly, so a helper started with any other server fails
       // during construction and no window appears.
-      serverAddress=Wire.ValidateServer(initialServer); if(serverAddress!="https://remote.gartedor.example")throw new InvalidOperationException("This helper is configured for a different support server");
+      serverAddress=Wire.ValidateServer(initialServer); if(serverAddress!="https://manager.example")throw new InvalidOperationException("This helper is configured for a different support server");
       AutoScaleDimensions=new SizeF(96F,96F); AutoScaleMode=AutoScaleMode.Dpi; Font=new Font("Segoe UI",10F); ForeColor=Ink; Text="GARTEDOR Fiber | Remote Support 0.1.11"; ClientSize=new Size(520,680); MinimumSize=new Size(480,540); StartPosition=FormStartPosition.CenterScreen; BackColor=Color.White;
       layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent,100)); layout.RowStyles.Add(new RowStyle(SizeType.AutoSize)); layout.RowStyles.Add(new RowStyle(SizeType.Percent,100)); layout.RowStyles.Add(new RowStyle(SizeType.AutoSize));
       TableLayoutPanel header=Stack(); header.Margin=new Padding(0,0,0,16);
@@ -102,7 +102,7 @@ namespace LanleNia {
       try{
         // Layout is measured in 96-DPI, 10-pt units. At 144 DPI with a 10-pt font, scale is 1.5,
         // so a 900 px client height counts as 600 and the compact layout is used.
-        float scale=(DeviceDpi/96F)*(Font.Size/10F);
+        float scale=(CurrentAutoScaleDimensions.Height/96F)*(Font.Size/10F);
         bool compact=ClientSize.Height/scale<640F;
         tagline.Visible=!compact;
         brandLogo.Size=new Size((int)((compact?170:210)*scale),(int)((compact?53:66)*scale));

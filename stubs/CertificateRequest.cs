@@ -1,6 +1,7 @@
 // Stand-in for Mono builds only: Mono has no working CertificateRequest (see ../shared/NOTES.md),
 // so this one holds just the members LanleNia calls and hands the work to BouncyCastle.
 using System;
+using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Operators;
@@ -24,7 +25,7 @@ namespace System.Security.Cryptography.X509Certificates {
 
     public byte[] CreateSigningRequest() {
       var pair = DotNetUtilities.GetRsaKeyPair(key);
-      return new Pkcs10CertificationRequest(new Asn1SignatureFactory(algorithm, pair.Private), subject, pair.Public, null).GetEncoded();
+      return new Pkcs10CertificationRequest(new Asn1SignatureFactory(algorithm, pair.Private), subject, pair.Public, new DerSet()).GetEncoded();
     }
 
     public X509Certificate2 CreateSelfSigned(DateTimeOffset notBefore, DateTimeOffset notAfter) {

@@ -7,28 +7,34 @@ using Xunit;
 
 namespace LanleNia.Tests {
   /// <summary>
-  /// Runs a form's message loop on its own STA thread, as Program does, so a test can drive it.
+  /// Opens a form on the one UI thread of the test run, as the program has one, so a test can
+  /// drive it.
   /// </summary>
   sealed class Ui : IDisposable {
-    readonly Thread thread;
-    internal Form Form;
-    readonly ManualResetEventSlim shown = new ManualResetEventSlim();
+    static readonly Control Loop = Start();
+    internal readonly Form Form;
+    readonly ManualResetEventSlim shown = new ManualResetEventSlim(), closed = new ManualResetEventSlim();
 
-    internal Ui(Func<Form> create) {
-      thread = new Thread(() => { Form = create(); Form.Shown += delegate { shown.Set(); }; Application.Run(Form); });
+    static Control Start() {
+      Control control = null;
+      var ready = new ManualResetEventSlim();
+      var thread = new Thread(() => { control = new Control(); control.Handle.ToString(); ready.Set(); Application.Run(); }) { IsBackground = true };
       thread.SetApartmentState(ApartmentState.STA);
       thread.Start();
+      ready.Wait();
+      return control;
+    }
+
+    internal Ui(Func<Form> create) {
+      Form = Do(() => { var form = create(); form.Shown += delegate { shown.Set(); }; form.FormClosed += delegate { closed.Set(); }; form.Show(); return form; });
       Assert.True(shown.Wait(30000), "the window did not open");
     }
 
-    internal T Do<T>(Func<T> action) { return (T)Form.Invoke(action); }
-    internal void Do(Action action) { Form.Invoke(action); }
+    internal T Do<T>(Func<T> action) { return (T)Loop.Invoke(action); }
+    internal void Do(Action action) { Loop.Invoke(action); }
     internal T Find<T>(string name) where T : Control { return Do(() => (T)Form.Controls.Find(name, true)[0]); }
-    internal bool Closed(int milliseconds) { return thread.Join(milliseconds); }
+    internal bool Closed(int milliseconds) { return closed.Wait(milliseconds); }
 
-    public void Dispose() {
-      if (thread.IsAlive) try { Form.BeginInvoke(new Action(Form.Close)); } catch (InvalidOperationException) { }
-      thread.Join(10000);
-    }
+    public void Dispose() { if (!closed.IsSet) Do(Form.Close); }
   }
 }

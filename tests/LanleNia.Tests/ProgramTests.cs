@@ -11,9 +11,10 @@ namespace LanleNia.Tests {
 
     [Fact]
     public void WindowOpensReadyForItsServerOnly() {
-      Assert.Throws<InvalidOperationException>(() => new SupportForm("https://other.example"));
-      using (var ui = new Ui(() => new SupportForm("https://manager.example")))
+      using (var ui = new Ui(() => new SupportForm("https://manager.example"))) {
         Assert.StartsWith("Ready when you are.", ui.Do(() => ui.Find<Label>("Status").Text));
+        Assert.Throws<InvalidOperationException>(() => ui.Do(() => new SupportForm("https://other.example")));
+      }
     }
   }
 }

@@ -7,7 +7,8 @@ using System.Windows.Forms;
 using Xunit;
 
 namespace LanleNia.Tests {
-  public class SessionTests : IClassFixture<StandIn> {
+  [Collection("stand-in")]
+  public class SessionTests {
     readonly StandIn server;
     public SessionTests(StandIn server) { this.server = server; }
 

@@ -10,6 +10,9 @@ namespace LanleNia.Tests {
   /// The stand-in support server, started by stubs/start-server.sh; the test plays the technician
   /// on its console.
   /// </summary>
+  [CollectionDefinition("stand-in")]
+  public class StandInCollection : ICollectionFixture<StandIn> { }
+
   public sealed class StandIn : IDisposable {
     internal static readonly string Repository = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
     readonly Process process;

@@ -1,4 +1,6 @@
 using System;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -30,8 +32,11 @@ namespace LanleNia.Tests {
       Assert.True(shown.Wait(30000), "the window did not open");
     }
 
-    internal T Do<T>(Func<T> action) { return (T)Loop.Invoke(action); }
-    internal void Do(Action action) { Loop.Invoke(action); }
+    // Mono's Invoke wraps what the action throws.
+    internal T Do<T>(Func<T> action) {
+      try { return (T)Loop.Invoke(action); } catch (TargetInvocationException error) { ExceptionDispatchInfo.Capture(error.InnerException).Throw(); throw; }
+    }
+    internal void Do(Action action) { Do(() => { action(); return true; }); }
     internal T Find<T>(string name) where T : Control { return Do(() => (T)Form.Controls.Find(name, true)[0]); }
     internal bool Closed(int milliseconds) { return closed.Wait(milliseconds); }
 

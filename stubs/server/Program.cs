@@ -3,8 +3,9 @@
 // release key in the folder named by its first argument, signs the CSRs it is sent, checks keys,
 // invitations, secrets and client certificates, issues the private root's CRL and signs update
 // manifests. Its console plays the technician: "key" and "invitation" print fresh ones, "short"
-// makes later certificates expire within 30 days, "update FILE VERSION" offers a release, and a
-// JSON line is sent to the device that authenticated last. Everything it prints is a JSON line.
+// makes the next enrollment's certificate expire within 30 days, "update FILE VERSION" offers a
+// release, and a JSON line goes to the connected device that its "device_id" names, else to the
+// one that authenticated last. Everything it prints is a JSON line.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.WebSockets;
@@ -37,7 +38,7 @@ var invitations = new ConcurrentDictionary<string, bool>();
 var devices = new ConcurrentDictionary<string, Device>();
 var days = 365;
 Offer offer = null;
-Connection current = null;
+var connected = new List<Connection>();
 
 var builder = WebApplication.CreateSlimBuilder();
 builder.Logging.ClearProviders();
@@ -80,7 +81,8 @@ app.Map("/ws/device", async context => {
     await connection.Socket.CloseAsync(WebSocketCloseStatus.PolicyViolation, "Device not authenticated", default);
     return;
   }
-  current = connection;
+  connection.Device = device.Id;
+  lock (connected) connected.Add(connection);
   await connection.Send("{\"type\":\"ready\"}");
   try {
     for (var message = await connection.Receive(); message != null; message = await connection.Receive()) {
@@ -88,6 +90,7 @@ app.Map("/ws/device", async context => {
       if ((string)JsonNode.Parse(message)["type"] == "ping") await connection.Send("{\"type\":\"pong\"}");
     }
   } catch (WebSocketException) { }
+  lock (connected) connected.Remove(connection);
   Print(new { @event = "closed", device_id = device.Id });
 });
 
@@ -106,8 +109,10 @@ void Technician() {
       else if (words[0] == "short") { days = 20; Print(new { certificate_days = days }); }
       else if (words[0] == "update") { offer = Release(File.ReadAllBytes(words[1]), words[2]); Print(new { offered = words[2], sha256 = offer.Hash }); }
       else if (line.TrimStart().StartsWith('{')) {
-        JsonNode.Parse(line);
-        if (current == null) Print(new { error = "no device connected" }); else current.Send(line.Trim()).Wait();
+        var to = (string)JsonNode.Parse(line)["device_id"];
+        Connection target;
+        lock (connected) target = connected.LastOrDefault(connection => to == null || connection.Device == to);
+        if (target == null) Print(new { error = "no device connected" }); else target.Send(line.Trim()).Wait();
       } else Print(new { error = "unknown command " + words[0] });
     } catch (Exception error) { Print(new { error = error.Message }); }
   }
@@ -117,6 +122,7 @@ IResult Enroll(JsonObject body, ConcurrentDictionary<string, bool> accepted, boo
   if (!accepted.TryRemove((string)body["invitation_key"] ?? "", out _)) return Results.Text(attended ? "Unknown support key" : "Unknown invitation", statusCode: 403);
   var id = Guid.NewGuid().ToString("N");
   var issued = Certify(id, (string)body["csr"]);
+  days = 365;
   var device = devices[id] = new Device { Id = id, Secret = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32)), Certificate = Fingerprint(issued) };
   Print(new { @event = "enrolled", device_id = id, attended, name = (string)body["name"] });
   return Results.Json(new {
@@ -187,6 +193,7 @@ sealed class Offer { public byte[] Package, Payload, Signature; public string Ha
 sealed class Connection(WebSocket socket) {
   readonly SemaphoreSlim sending = new(1, 1);
   public WebSocket Socket => socket;
+  public string Device;
   public async Task Send(string text) {
     await sending.WaitAsync();
     try { await socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, default); } finally { sending.Release(); }

@@ -37,6 +37,10 @@ namespace LanleNia.Tests {
     internal void Send(object message) { Send(Wire.Json(message)); }
     internal string Fresh(string what) { Send(what); return (string)Expect(line => line.ContainsKey(what))[what]; }
 
+    internal Dictionary<string, object> Event(string name) { return Expect(line => line.ContainsKey("event") && (string)line["event"] == name); }
+    // The LanleNia service, through the sc.exe on PATH (stubs/sc.exe here).
+    internal static void Service(string command) { using (var sc = Process.Start(new ProcessStartInfo("sc.exe", command + " LanleNia") { UseShellExecute = false })) sc.WaitForExit(); }
+
     public void Dispose() { process.Kill(); process.WaitForExit(10000); }
   }
 }

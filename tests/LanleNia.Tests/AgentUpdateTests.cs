@@ -10,11 +10,12 @@ namespace LanleNia.Tests {
     static readonly RSACryptoServiceProvider Release = new RSACryptoServiceProvider(4096) { PersistKeyInCsp = false };
     static readonly long Now = (long)(DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
     static readonly byte[] Package = Encoding.UTF8.GetBytes("the next release");
+    static readonly string PackagePath = Write(Package);
 
     static string Envelope(int sequence = 112, string origin = "https://manager.example", long expires = 0, bool tamper = false) {
       var payload = Encoding.UTF8.GetBytes(Wire.Json(new Dictionary<string, object> {
         { "schema", 1 }, { "product", "lanlenia" }, { "channel", "production" }, { "origin", origin }, { "sequence", sequence },
-        { "published", Now - 60 }, { "expires", expires == 0 ? Now + 86400 : expires }, { "sha256", AgentUpdate.HashFile(Write(Package)) },
+        { "published", Now - 60 }, { "expires", expires == 0 ? Now + 86400 : expires }, { "sha256", AgentUpdate.HashFile(PackagePath) },
         { "version", "0.1.12" }, { "size", Package.Length } }));
       var signature = Release.SignData(payload, "SHA256");
       if (tamper) signature[7] ^= 1;
@@ -28,7 +29,7 @@ namespace LanleNia.Tests {
       var manifest = Verify(Envelope());
       Assert.Equal(112, manifest.Sequence);
       Assert.Equal("0.1.12", manifest.Version);
-      AgentUpdate.VerifyPackage(Write(Package), manifest);
+      AgentUpdate.VerifyPackage(PackagePath, manifest);
       Assert.Throws<CryptographicException>(() => AgentUpdate.VerifyPackage(Write(Encoding.UTF8.GetBytes("the next releasE")), manifest));
       Assert.Throws<CryptographicException>(() => AgentUpdate.VerifyPackage(Write(Encoding.UTF8.GetBytes("the next release!")), manifest));
     }

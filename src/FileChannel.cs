@@ -87,8 +87,10 @@ namespace LanleNia {
         if (type == "files.list") {
           CheckRoot();
           var items = new List<object>();
+          // A name that ValidName rejects is left out, so one such file doesn't fail the listing.
           foreach (var info in new DirectoryInfo(root).GetFiles().Take(500))
-            if ((info.Attributes & FileAttributes.ReparsePoint) == 0 && !info.Name.StartsWith(".gartedor-")) items.Add(new { name = ValidName(info.Name), size = info.Length });
+            if ((info.Attributes & FileAttributes.ReparsePoint) == 0 && !info.Name.StartsWith(".gartedor-"))
+              try { items.Add(new { name = ValidName(info.Name), size = info.Length }); } catch (IOException) { }
           emit(new Dictionary<string, object>{{"type","files.list"},{"items",items}});
           return;
         }

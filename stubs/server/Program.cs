@@ -73,7 +73,6 @@ app.Map("/ws/device", async context => {
   var connection = new Connection(await context.WebSockets.AcceptWebSocketAsync());
   var auth = await connection.Receive();
   if (auth == null) return;
-  Console.WriteLine(auth);
   var claim = JsonNode.Parse(auth).AsObject();
   var device = (string)claim["type"] == "auth" ? Known(claim, context) : null;
   if (device == null) {
@@ -84,6 +83,8 @@ app.Map("/ws/device", async context => {
   connection.Device = device.Id;
   lock (connected) connected.Add(connection);
   await connection.Send("{\"type\":\"ready\"}");
+  // Printed only now, so a technician line that answers it finds this device connected.
+  lock (output) Console.WriteLine(auth);
   try {
     for (var message = await connection.Receive(); message != null; message = await connection.Receive()) {
       lock (output) Console.WriteLine(message);

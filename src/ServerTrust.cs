@@ -45,18 +45,18 @@ namespace LanleNia {
       // early.
       if (der.Length < 100 || der.Length > 16000) throw new InvalidDataException("Missing private server authority");
       using (X509Certificate2 authority = new X509Certificate2(Convert.FromBase64String(der))) {
-        bool leaf = false, svid = false;
+        bool constrainedAuthority = false, signsCertificates = false;
         foreach (X509Extension extension in authority.Extensions) {
           X509BasicConstraintsExtension basic = extension as X509BasicConstraintsExtension;
           // The authority must be a CA whose path length is 0, so it may sign only end
           // certificates.
-          if (basic != null) leaf = basic.CertificateAuthority && basic.HasPathLengthConstraint && basic.PathLengthConstraint == 0;
+          if (basic != null) constrainedAuthority = basic.CertificateAuthority && basic.HasPathLengthConstraint && basic.PathLengthConstraint == 0;
           X509KeyUsageExtension usage = extension as X509KeyUsageExtension;
-          if (usage != null) svid = (usage.KeyUsages & X509KeyUsageFlags.KeyCertSign) != 0;
+          if (usage != null) signsCertificates = (usage.KeyUsages & X509KeyUsageFlags.KeyCertSign) != 0;
         }
         // A self-issued certificate within its validity period, without a private key, is the only
         // accepted form.
-        if (authority.HasPrivateKey || !leaf || !svid || authority.Subject != authority.Issuer || DateTime.UtcNow < authority.NotBefore.ToUniversalTime() || DateTime.UtcNow > authority.NotAfter.ToUniversalTime())
+        if (authority.HasPrivateKey || !constrainedAuthority || !signsCertificates || authority.Subject != authority.Issuer || DateTime.UtcNow < authority.NotBefore.ToUniversalTime() || DateTime.UtcNow > authority.NotAfter.ToUniversalTime())
           throw new InvalidDataException("Invalid private server authority");
         lock (trustLock) {
           // Once pinned, the root stays fixed for the process; a different one blocks access
